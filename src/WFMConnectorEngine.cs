@@ -13,7 +13,6 @@ using System.Text.RegularExpressions;
 using Contracts.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using ConnectorWFMV3.Response_Mapping_Classes.v3;
 using SynergyServerScripting.Entities;
 using Contracts.Databases;
 using System.Collections.Concurrent;
@@ -192,8 +191,8 @@ namespace ConnectorWFMV3
                 CustomFieldXml = _wfm_api_client.GetCustomFieldsXml();
 
             var jobs_xml = this.EntityIsExcluded(ConnectorMappingEntityType.Job) ?  new XDocument() : _wfm_api_client.GetJobsXml(_earliest_entity_creation_date.ToUniversalTime(), _latest_entity_creation_date.ToUniversalTime());
-            var clients_xml = EntityIsExcluded(ConnectorMappingEntityType.Contact) && EntityIsExcluded(ConnectorMappingEntityType.Client) ? new XDocument() : _wfm_api_client.GetClientsXml(jobsXml : jobs_xml );
-            var modified_clients_xml = EntityIsExcluded(ConnectorMappingEntityType.Contact) && EntityIsExcluded(ConnectorMappingEntityType.Client) ? new XDocument() : _wfm_api_client.GetClientsXml(jobsXml : jobs_xml, dateModifiedAfter: _earliest_entity_creation_date.ToUniversalTime());
+            var clients_xml = EntityIsExcluded(ConnectorMappingEntityType.Contact) && EntityIsExcluded(ConnectorMappingEntityType.Client) ? new XDocument() : _wfm_api_client.GetClientsXml(jobs_xml: jobs_xml, modified_since: null);
+            var modified_clients_xml = EntityIsExcluded(ConnectorMappingEntityType.Contact) && EntityIsExcluded(ConnectorMappingEntityType.Client) ? new XDocument() : _wfm_api_client.GetClientsXml(jobs_xml: jobs_xml, modified_since: _earliest_entity_creation_date.ToUniversalTime());
             var staff_xml = EntityIsExcluded(ConnectorMappingEntityType.Contact) ? new XDocument() : _wfm_api_client.GetStaffXml();
             var invoices_xml = EntityIsExcluded(ConnectorMappingEntityType.Invoice) ? new XDocument() : _wfm_api_client.GetInvoicesXml();
 
