@@ -27,7 +27,7 @@ namespace WfmApi
 
         public WfmApiServer(int port, string token, int call_limit = int.MaxValue, string data_path = null)
         {
-            _data = XElement.Load(data_path ?? Path.Combine(Path.GetDirectoryName(typeof(WfmApiServer).Assembly.Location), "data.xml"));
+            _data = XElement.Load(data_path ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.xml"));
             _token = token;
             _call_limit = call_limit;
             BaseUrl = $"http://127.0.0.1:{port}/";

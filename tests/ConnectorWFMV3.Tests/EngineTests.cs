@@ -1,0 +1,165 @@
+using System;
+using System.Linq;
+using Contracts.Data;
+using Contracts.Data.ImportModel;
+using Xunit;
+
+namespace ConnectorWFMV3.Tests
+{
+    [Collection("api")]
+    public class EngineTests
+    {
+        private readonly ApiFixture _api;
+        private readonly ConnectorRun _run;
+        private readonly ModelRoot _model;
+
+        public EngineTests(ApiFixture api)
+        {
+            _api = api;
+            _run = api.Run;
+            _model = api.Model;
+        }
+
+        private Project Job(string name)
+        {
+            return _model.Projects.Single(p => p.Name == name);
+        }
+
+        [Fact]
+        public void ConnectionTestPassesAndAWrongTokenFailsWithTheApiAnswer()
+        {
+            var run = new ConnectorRun(_api.Api.BaseUrl);
+            run.Engine().ConnectionTest();
+
+            var ex = Assert.Throws<Exception>(() => run.Engine(token: "wrong-token").ConnectionTest());
+            Assert.Contains("error status code returned: Unauthorized", ex.Message);
+        }
+
+        [Fact]
+        public void PreloadGivesOneCustomFieldPerEntityTypeWithItsAttributeTypes()
+        {
+            var fields = _api.PreloadedFields;
+
+            Assert.Equal(10, fields.Count);
+            Assert.DoesNotContain(fields, f => f.name == "Referrer");
+            Assert.Equal(new[] { ConnectorMappingEntityType.Job, ConnectorMappingEntityType.Task }, fields.Where(f => f.name == "Hours Budget").Select(f => f.entity_type).ToArray());
+            Assert.Equal(new[] { AttributeType.Integer, AttributeType.Text }, fields.First(f => f.name == "Hours Budget").valid_attribute_types.ToArray());
+            var industry = fields.Single(f => f.name == "Industry");
+            Assert.Equal(ConnectorMappingEntityType.Client, industry.entity_type);
+            Assert.Equal(new[] { AttributeType.EnumList, AttributeType.Text }, industry.valid_attribute_types.ToArray());
+            Assert.Equal(new[] { "Construction", "Hospitality", "Retail" }, industry.list_values);
+            Assert.Null(fields.Single(f => f.name == "Rate").list_values);
+            Assert.Equal(new[] { AttributeType.DateTime, AttributeType.Text }, fields.Single(f => f.name == "Handover Date").valid_attribute_types.ToArray());
+        }
+
+        [Fact]
+        public void ScheduledExtractImportsClientsWithContactsAndMappedAddresses()
+        {
+            Assert.Equal(new[] { "Acme Builders", "Harbour Cafe", "Old Mill Trust" }, _model.Companies.Select(c => c.Name));
+            var acme = _model.Companies[0];
+            Assert.Equal(new[] { "Jane", "Bob" }, acme.StaffContacts.Select(c => c.FirstName));
+            Assert.Equal("Doe", acme.StaffContacts[0].LastName);
+            Assert.Equal(true, _run.Value(acme.StaffContacts[0], "Contact Is Primary"));
+            Assert.Equal("101", _run.Value(acme, "Client WorkflowMax ID"));
+            Assert.Equal(false, _run.Value(acme, "Client is a Prospect"));
+
+            // Custom_WFMAddressMapping=StateToCity moves the region into the suburb
+            var address = (Address)_run.Value(acme, "Client Address");
+            Assert.Equal(new[] { "1 Main St", "Level 2", "Richmond, Victoria", "", "3121" }, new[] { address.Address1, address.Address2, address.Suburb, address.State, address.PostCode });
+            var postal = (Address)_run.Value(acme, "Client Postal Address");
+            Assert.Equal(new[] { "PO Box 5", "Melbourne, VIC", "" }, new[] { postal.Address1, postal.Suburb, postal.State });
+        }
+
+        [Fact]
+        public void ScheduledExtractImportsStaffAndTheJobsInTheWindowWithNotesTasksAndStaff()
+        {
+            Assert.Equal(new[] { "sam@firm.example", "alex@firm.example" }, _model.Contacts.Select(c => c.Email));
+            // J002 is Completed (excluded), J003 starts before the window; J004 starts on its last day
+            Assert.Equal(new[] { "Acme Office", "Warehouse Fitout" }, _model.Projects.Select(p => p.Name).OrderBy(n => n));
+            Assert.All(_model.Projects, p => Assert.Equal(ImportMode.UpdateOnly, p.ImportMode));
+
+            var job = Job("Warehouse Fitout");
+            Assert.Same(_model.Companies[0], _run.Value(job, "Job Client"));
+            Assert.Same(_model.Contacts[0], _run.Value(job, "Job Manager"));
+            Assert.Same(_model.Companies[0].StaffContacts[0], _run.Value(job, "Job Contact"));
+            Assert.Equal("1 Main St", ((Address)_run.Value(job, "Job Client Address")).Address1);
+
+            // The 2019 note is before the Earliest Note Date; an unknown author gets the placeholder
+            Assert.Equal(new[] { "Kick-off", "Handover" }, job.Notes.Select(n => n.Subject));
+            Assert.Same(_model.Contacts[0], job.Notes[0].From);
+            Assert.Equal("WorkflowMax@User", job.Notes[1].From.Email);
+
+            Assert.Equal(new[] { "Design", "Build" }, job.Tasks.Select(t => t.Name));
+            Assert.Equal(600, _run.Value(job.Tasks[0], "Task Estimated Minutes"));
+            Assert.Same(_model.Contacts[1], job.Tasks[0].Associations.Single().AssociatedEntity);
+            Assert.Equal("Job Assigned Staff", job.Associations.Single().Description);
+            Assert.Same(_model.Contacts[0], job.Associations.Single().AssociatedEntity);
+        }
+
+        [Fact]
+        public void ScheduledExtractPutsCustomFieldValuesOnTheRightEntities()
+        {
+            var acme = _model.Companies[0];
+            Assert.Equal("Construction", _run.Value(acme, "Industry"));
+            Assert.Equal("true", _run.Value(acme, "Priority Client"));
+            // Harbour Cafe was not modified since the earliest creation date
+            Assert.Null(_run.Value(_model.Companies[1], "Industry"));
+            Assert.Equal("Mornings", _run.Value(acme.StaffContacts[0], "Preferred Contact Time"));
+            // Bob Stone is on the server already
+            Assert.Null(_run.Value(acme.StaffContacts[1], "Preferred Contact Time"));
+            Assert.DoesNotContain(_api.Requests, r => r.Contains("bob000000002"));
+
+            var job = Job("Warehouse Fitout");
+            Assert.Equal("Loading dock at rear Parking on street", _run.Value(job, "Site Notes"));
+            Assert.Equal("300", _run.Value(job, "Hours Budget"));
+            Assert.Equal("10", _run.Value(job.Tasks[0], "Hours Budget"));
+            Assert.Equal("95.50", _run.Value(job.Tasks[0], "Rate"));
+            Assert.Null(_run.Value(job.Tasks[1], "Rate"));
+            Assert.Equal("false", _run.Value(Job("Acme Office"), "Priority Client"));
+        }
+
+        [Fact]
+        public void ListAttributesComeFromTheEnumListImportPaths()
+        {
+            var list = _model.Attributes.Single();
+            Assert.Equal("Termination Reasons", list.Name);
+            Assert.Equal(new[] { "Promotion", "Transfer" }, list.Items.Select(i => i.DisplayName));
+            Assert.Equal("Termination Reasons_Promotion", list.Items[0].Value);
+        }
+
+        [Fact]
+        public void ManualRunImportsOnlyTheNamedJobAndItsClient()
+        {
+            var run = new ConnectorRun(_api.Api.BaseUrl);
+            int before = _api.Api.Requests.Count;
+
+            var model = run.Engine(ConnectorRunType.Manual, ConnectorRun.TOKEN, "Job Number=J001", "Job Number=J999").ExtractData();
+
+            Assert.Equal("J001", run.Value(model.Projects.Single(), "Job WorkflowMax ID"));
+            Assert.Equal("Acme Builders", model.Companies.Single().Name);
+            Assert.Empty(model.Contacts);
+            Assert.True(run.Logger.Logged("No match for test job number provided: J999"));
+            Assert.DoesNotContain(_api.Api.Requests.Skip(before), r => r.Contains("job.api/list"));
+        }
+
+        [Fact]
+        public void TestRunIncludesOnlyTheFilteredEntitiesAndWhatTheyPointTo()
+        {
+            var run = new ConnectorRun(_api.Api.BaseUrl, "Earliest creation date=2024-01-01", "Latest creation date=2024-12-31", "Invoice Folder=");
+
+            var model = run.Engine(ConnectorRunType.Test, ConnectorRun.TOKEN, "Job Number=J001", "Client Name=Harbour Cafe").ExtractData();
+
+            Assert.True(model.IsTestMode);
+            Assert.Equal(new[] { true, true, false }, model.Companies.Select(c => c.IncludedInTestMode));
+            Assert.All(model.Companies[0].StaffContacts.Concat(model.Companies[1].StaffContacts), c => Assert.True(c.IncludedInTestMode));
+            Assert.All(model.Contacts, c => Assert.False(c.IncludedInTestMode));
+            var job = model.Projects.Single(p => p.Name == "Warehouse Fitout");
+            Assert.True(job.IncludedInTestMode);
+            Assert.False(model.Projects.Single(p => p.Name == "Acme Office").IncludedInTestMode);
+            Assert.All(job.Tasks, t => Assert.True(t.IncludedInTestMode));
+            // Alex Ng is not included, so the task no longer points at him
+            Assert.Empty(job.Tasks[0].Associations);
+            Assert.Equal(ImportMode.UpdateOrCreate, job.ImportMode);
+        }
+    }
+}
