@@ -38,7 +38,7 @@ namespace ConnectorWFMV3
         bool gembox_init = false;
         Dictionary<EntityID, string> _existing_contact_wfm_guids = new Dictionary<EntityID, string>();
         HashSet<string> _modified_client_wfm_guids = new HashSet<string>();
-        List<Action> _threaded_requests;
+        ConcurrentBag<Action> _threaded_requests;
         List<string> _excluded_job_states;
         bool _update_jobs_only;
         int _max_concurrent_requests = 60; 
@@ -174,7 +174,7 @@ namespace ConnectorWFMV3
             _token_manager.LoadAccessSettings(out token, out tenant_id);
             _token = token;
             _tenant_id = tenant_id;
-            _threaded_requests = new List<Action>();
+            _threaded_requests = new ConcurrentBag<Action>();
             _wfm_api_client.StartRequestCountForConnectorRun();
             _wfm_api_client.MaxConcurrentRequests = _max_concurrent_requests;
             _wfm_api_client.InitialiseHttpClient(token, tenant_id);
@@ -247,9 +247,8 @@ namespace ConnectorWFMV3
                 ConcurrentQueue<Exception> exceptions = new ConcurrentQueue<Exception>();
                 ConcurrentBag<Contracts.Data.ImportModel.Project> project_data_bag = new ConcurrentBag<Contracts.Data.ImportModel.Project>();
 
-                // Jobs are built on several threads, yet CreateProject writes to the shared
-                // _threaded_requests list and reads the contact and company dictionaries, which
-                // are not thread-safe collections.
+                // Jobs are built on several threads: CreateProject adds to the shared
+                // _threaded_requests bag and only reads the contact and company dictionaries.
                 Parallel.ForEach (jobs_xml.Descendants("Job"), job_xml =>
                 {
                     try
@@ -891,6 +890,21 @@ namespace ConnectorWFMV3
                 };
                 _threaded_requests.Add(t);
             }
+
+            // The job's documents are downloaded into the "Documents Folder" path within the job
+            if (!string.IsNullOrWhiteSpace(documents_folder_path))
+            {
+                Action d = () =>
+                {
+                    _wfm_api_client.GetDocumentsXmlAsync(job_id, (documents_xml) =>
+                    {
+                        var files = documents_xml.Descendants("Document").Select(document_xml => CreateDocumentFile(document_xml, job_id, job_guid, documents_folder_path)).ToList();
+                        if (files.Count > 0)
+                            GetOrCreateJobFolder(project, documents_folder_path, "Documents").Files.AddRange(files);
+                    });
+                };
+                _threaded_requests.Add(d);
+            }
             
             if(!this.EntityIsExcluded(ConnectorMappingEntityType.Task))
             {  
@@ -1423,32 +1437,7 @@ namespace ConnectorWFMV3
 
                         if (job != null)
                         {
-                            // The invoice folder setting is a '/'-separated path, for example
-                            // "Finance/Invoices". Each level is found or created under the one
-                            // before it.
-                            var folder_names = job_folder_path.Split('/');
-                            var folders = job.Folders;
-                            Folder folder = null;
-                            // Several invoice callbacks for the same job can run at once and
-                            // change job.Folders and folder.Files without a lock.
-                            for (int i = 0; i < folder_names.Length; i++)
-                            {
-                                folder = folders.FirstOrDefault(f => f.Name == folder_names[i]);
-                                if (folder == null)
-                                {
-                                    var attributeList = AttributeList.Create(new[]
-                                    {
-                                        CreateAttrib("Folder WorkflowMax ID", $"{job.Attributes.First(a => a == ResolveMappedAttrib(job, "Job WorkflowMax ID")).Value}-Invoices-{folder_names[i]}-{i}"),
-                                        CreateAttrib("Folder WorkflowMax GUID", $"{job.Attributes.First(a => a == ResolveMappedAttrib(job, "Job WorkflowMax GUID")).Value}-Invoices-{folder_names[i]}-{i}"),
-                                    });
-                                    folder = CreateFolder(folder_names[i], new List<Contracts.Data.ImportModel.File>(), attributeList);
-                                    folder.ImportMode = ImportMode.UpdateOrCreate;
-                                    folder.IdentifyByAttribute(ResolveMappedAttrib(folder, "Folder WorkflowMax GUID"));
-                                    folder.IdentifyByAttribute(ResolveMappedAttrib(folder, "Folder WorkflowMax ID"));
-                                    folders.Add(folder);
-                                }
-                                folders = folder.Folders;
-                            }
+                            Folder folder = GetOrCreateJobFolder(job, job_folder_path, "Invoices");
 
                             if (folder != null)
                             {
@@ -1475,6 +1464,37 @@ namespace ConnectorWFMV3
                     });
                 };
             _threaded_requests.Add(t);
+        }
+
+        // Finds or creates each level of a '/'-separated folder path under the job, for example
+        // "Finance/Invoices", and returns the last one. Each new folder's WorkflowMax ID and GUID
+        // are made from the job's, the kind of folder ("Invoices", "Documents"), its name and level.
+        Folder GetOrCreateJobFolder(Contracts.Data.ImportModel.Project job, string folder_path, string kind)
+        {
+            var folder_names = folder_path.Split('/');
+            var folders = job.Folders;
+            Folder folder = null;
+            // Several invoice and document callbacks for the same job can run at once and
+            // change job.Folders and folder.Files without a lock.
+            for (int i = 0; i < folder_names.Length; i++)
+            {
+                folder = folders.FirstOrDefault(f => f.Name == folder_names[i]);
+                if (folder == null)
+                {
+                    var attributeList = AttributeList.Create(new[]
+                    {
+                        CreateAttrib("Folder WorkflowMax ID", $"{job.Attributes.First(a => a == ResolveMappedAttrib(job, "Job WorkflowMax ID")).Value}-{kind}-{folder_names[i]}-{i}"),
+                        CreateAttrib("Folder WorkflowMax GUID", $"{job.Attributes.First(a => a == ResolveMappedAttrib(job, "Job WorkflowMax GUID")).Value}-{kind}-{folder_names[i]}-{i}"),
+                    });
+                    folder = CreateFolder(folder_names[i], new List<Contracts.Data.ImportModel.File>(), attributeList);
+                    folder.ImportMode = ImportMode.UpdateOrCreate;
+                    folder.IdentifyByAttribute(ResolveMappedAttrib(folder, "Folder WorkflowMax GUID"));
+                    folder.IdentifyByAttribute(ResolveMappedAttrib(folder, "Folder WorkflowMax ID"));
+                    folders.Add(folder);
+                }
+                folders = folder.Folders;
+            }
+            return folder;
         }
 
         void AddInfoTableRow(StringBuilder html_builder, List<string> entries)

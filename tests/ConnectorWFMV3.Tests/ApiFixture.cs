@@ -85,7 +85,7 @@ namespace ConnectorWFMV3.Tests
 
             Run = new ConnectorRun(Api.BaseUrl, "Earliest creation date=2024-01-01", "Latest creation date=2024-12-31",
                 "Excluded Job States=Completed", "Earliest Note Date=01/01/2020 12:00 AM", "Update Existing Jobs Only=1",
-                "Invoice Folder=Finance/Invoices");
+                "Invoice Folder=Finance/Invoices", "Documents Folder=Docs/Site");
             Server.Settings["Custom_WFMAddressMapping"] = "StateToCity";
             Server.Settings["Custom_WFMEnumListImportPaths"] = "Termination Reasons=Staff.ChangeFromDetail";
             // Bob Stone is on the server already, so his custom fields are not asked for

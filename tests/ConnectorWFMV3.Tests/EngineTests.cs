@@ -128,6 +128,25 @@ namespace ConnectorWFMV3.Tests
         }
 
         [Fact]
+        public void JobDocumentsAreDownloadedIntoTheDocumentsFolderPath()
+        {
+            var docs = Job("Warehouse Fitout").Folders.Single();
+            Assert.Equal("Docs", docs.Name);
+            Assert.Equal("J001-Documents-Docs-0", _run.Value(docs, "Folder WorkflowMax ID"));
+            var site = docs.Folders.Single();
+            Assert.Equal("70b00000-0001-4c1e-9a11-job000000001-Documents-Site-1", _run.Value(site, "Folder WorkflowMax GUID"));
+
+            Assert.Equal(new[] { "floor-plan.txt", "permit.txt" }, site.Files.Select(f => f.Name).OrderBy(n => n));
+            var plan = site.Files.Single(f => f.Name == "floor-plan.txt");
+            Assert.Equal("Ground floor: 1200 m2, loading dock at rear.", System.IO.File.ReadAllText(plan.ImportPath));
+            Assert.Equal("Floor Plan", _run.Value(plan, "File Title"));
+            Assert.Equal("Ground floor layout", _run.Value(plan, "File Description"));
+            Assert.Equal("J001-Documents-Docs/Site-Floor Plan", _run.Value(plan, "File WorkflowMax ID"));
+            Assert.Same(_model.Contacts[0], _run.Value(plan, "File Created By"));
+            Assert.Empty(Job("Acme Office").Folders);
+        }
+
+        [Fact]
         public void ManualRunImportsOnlyTheNamedJobAndItsClient()
         {
             var run = new ConnectorRun(_api.Api.BaseUrl);
@@ -139,7 +158,8 @@ namespace ConnectorWFMV3.Tests
             Assert.Equal("Acme Builders", model.Companies.Single().Name);
             Assert.Empty(model.Contacts);
             Assert.True(run.Logger.Logged("No match for test job number provided: J999"));
-            Assert.DoesNotContain(_api.Api.Requests.Skip(before), r => r.Contains("job.api/list"));
+            // Documents Folder is blank by default
+            Assert.DoesNotContain(_api.Api.Requests.Skip(before), r => r.Contains("job.api/list") || r.Contains("job.api/documents"));
         }
 
         [Fact]
