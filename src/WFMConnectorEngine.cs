@@ -320,13 +320,12 @@ namespace ConnectorWFMV3
                         switch (service_and_path[0])
                         {
                             case "Jobs":
-                                // Passing the service as the element name means "Jobs.State" finds
-                                // Descendants("Jobs"), meaning the wrapper element, and then
-                                // selects the relative path "State" beneath it.
-                                _import_model.Attributes.Add(CreateEnumListFromXmlSnippet(list_name, jobs_xml, service_and_path[0], service_and_path[1] ));
+                                // Each service names its item element, so "Jobs.State" selects
+                                // the relative path "State" beneath each Job.
+                                _import_model.Attributes.Add(CreateEnumListFromXmlSnippet(list_name, jobs_xml, "Job", service_and_path[1] ));
                                 break;
                             case "Clients":
-                                _import_model.Attributes.Add(CreateEnumListFromXmlSnippet(list_name, clients_xml, service_and_path[0], service_and_path[1]));
+                                _import_model.Attributes.Add(CreateEnumListFromXmlSnippet(list_name, clients_xml, "Client", service_and_path[1]));
                                 break;
                             case "Staff":
                                 _import_model.Attributes.Add(CreateEnumListFromXmlSnippet(list_name, staff_xml, service_and_path[0], service_and_path[1]));
@@ -520,7 +519,8 @@ namespace ConnectorWFMV3
                 CreateAttrib("Client Referral Source", client_xml.GetValue<string>("ReferralSource")),
                 CreateAttrib("Client Export Code", client_xml.GetValue<string>("ExportCode")),
                 CreateAttrib("Client is a Prospect", client_xml.GetValue<bool?>("IsProspect")),
-                CreateAttrib("Client Email", client_xml.GetValue<string>("Email"))
+                CreateAttrib("Client Email", client_xml.GetValue<string>("Email")),
+                CreateAttrib("Client Hyperlink", GetClientLink(client_guid))
             });
             company.StaffContacts = contacts;
             var ret = company;
@@ -680,11 +680,11 @@ namespace ConnectorWFMV3
 
             contact_created = true;
 
-            // The links are built but their results are thrown away.
+            string link;
             if (is_staff)
-                GetStaffLink(contact_guid);
+                link = GetStaffLink(contact_guid);
             else
-                GetContactLink(contact_guid);
+                link = GetContactLink(contact_guid);
 
             var contact = new Contracts.Data.ImportModel.Contact
             {
@@ -703,6 +703,7 @@ namespace ConnectorWFMV3
                 CreateAttrib("Contact Salutation", contact_xml.GetValue<string>("Salutation")),
                 CreateAttrib("Contact Addressee", contact_xml.GetValue<string>("Addressee")),
                 CreateAttrib("Contact Is Primary", contact_xml.GetValue<bool?>("IsPrimary")),
+                CreateAttrib("Contact Hyperlink", link),
             });
 
             var ret = contact;
@@ -859,7 +860,8 @@ namespace ConnectorWFMV3
                     CreateAttrib("Job Name", job_name),
                     CreateAttrib("Job Client Name", job_xml.GetValue<string>("Client/Name")),
                     CreateAttrib("Job Client Address", job_address),
-                    CreateAttrib("Job Budget", job_xml.GetValue<string>("Budget"))
+                    CreateAttrib("Job Budget", job_xml.GetValue<string>("Budget")),
+                    CreateAttrib("Job Hyperlink", GetJobLink(job_guid))
                 }),
                 Notes = notes
             };

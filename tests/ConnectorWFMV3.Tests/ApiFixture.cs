@@ -87,7 +87,7 @@ namespace ConnectorWFMV3.Tests
                 "Excluded Job States=Completed", "Earliest Note Date=01/01/2020 12:00 AM", "Update Existing Jobs Only=1",
                 "Invoice Folder=Finance/Invoices", "Documents Folder=Docs/Site");
             Server.Settings["Custom_WFMAddressMapping"] = "StateToCity";
-            Server.Settings["Custom_WFMEnumListImportPaths"] = "Termination Reasons=Staff.ChangeFromDetail";
+            Server.Settings["Custom_WFMEnumListImportPaths"] = "Project Statuses=Jobs.State,Referral Sources=Clients.ReferralSource,Termination Reasons=Staff.ChangeFromDetail";
             // Bob Stone is on the server already, so his custom fields are not asked for
             Databases.Contacts.Add(new ContactInfo { id = EntityID.NewID(), attributes = { new AttributeInfo { id = Run.Connector.mappings.First(m => m.source_field == "Contact WorkflowMax GUID").attributeid.Value, value = new AttributeValueInfo { Value = "d0c0e5b2-0002-4c1e-9a11-bob000000002" } } } });
             try

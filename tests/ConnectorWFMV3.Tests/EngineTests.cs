@@ -119,12 +119,23 @@ namespace ConnectorWFMV3.Tests
         }
 
         [Fact]
-        public void ListAttributesComeFromTheEnumListImportPaths()
+        public void ListAttributesComeFromTheEnumListImportPathsOfEachService()
         {
-            var list = _model.Attributes.Single();
-            Assert.Equal("Termination Reasons", list.Name);
-            Assert.Equal(new[] { "Promotion", "Transfer" }, list.Items.Select(i => i.DisplayName));
-            Assert.Equal("Termination Reasons_Promotion", list.Items[0].Value);
+            Assert.Equal(new[] { "Project Statuses", "Referral Sources", "Termination Reasons" }, _model.Attributes.Select(a => a.Name));
+            Assert.Equal(new[] { "Completed", "In Progress", "Planned" }, _model.Attributes[0].Items.Select(i => i.DisplayName).OrderBy(v => v));
+            Assert.Equal(new[] { "Web", "Referral", "Referral" }, _model.Attributes[1].Items.Select(i => i.DisplayName));
+            Assert.Equal(new[] { "Promotion", "Transfer" }, _model.Attributes[2].Items.Select(i => i.DisplayName));
+            Assert.Equal("Termination Reasons_Promotion", _model.Attributes[2].Items[0].Value);
+        }
+
+        [Fact]
+        public void EachClientContactStaffMemberAndJobGetsItsLink()
+        {
+            var acme = _model.Companies[0];
+            Assert.Equal("https://my.workflowmax.com/client/clientview.aspx?id=c1a0e5b2-0001-4c1e-9a11-acme00000001", _run.Value(acme, "Client Hyperlink"));
+            Assert.Equal("https://my.workflowmax.com/client/contactview.aspx?id=d0c0e5b2-0001-4c1e-9a11-jane00000001", _run.Value(acme.StaffContacts[0], "Contact Hyperlink"));
+            Assert.Equal("https://my.workflowmax.com/admin/resourceedit.aspx?id=5a0f0000-0001-4c1e-9a11-sam000000001", _run.Value(_model.Contacts[0], "Contact Hyperlink"));
+            Assert.Equal("https://my.workflowmax.com/job/jobview.aspx?id=70b00000-0001-4c1e-9a11-job000000001", _run.Value(Job("Warehouse Fitout"), "Job Hyperlink"));
         }
 
         [Fact]
