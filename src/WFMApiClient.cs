@@ -59,8 +59,9 @@ namespace ConnectorWFMV3
         private const string TASK_CUSTOM_FIELDS_SERVICE              = "job.api/task/{0}/customfield";
 
         /// <summary>
-        /// This is compared with the response StatusCode converted to a string; HttpStatusCode in
-        /// .NET Framework 4.5 has no named member for 429, so ToString gives the digits.
+        /// This is compared with the response's numeric status code as a string, because
+        /// HttpStatusCode's name for 429 differs between runtimes (none on .NET Framework,
+        /// TooManyRequests on Mono).
         /// </summary>
         private const string API_LIMIT_EXCEEDED_ERROR_CODE = "429";
         /// <summary>
@@ -519,7 +520,7 @@ namespace ConnectorWFMV3
             {
                 // A limit response is logged and then raised with the fixed message; this blocking
                 // path never retries.
-                if (resp_message.StatusCode.ToString().Equals(API_LIMIT_EXCEEDED_ERROR_CODE))
+                if (((int)resp_message.StatusCode).ToString().Equals(API_LIMIT_EXCEEDED_ERROR_CODE))
                 {
                     _logger.LogMessage(string.Format("Unable to call WorkflowMax API {0}{1} , error status code returned: {2} ({3})", 
                             base_url, service_name, resp_message.StatusCode, resp_message.ReasonPhrase), LogLevel.WARNING);
@@ -580,7 +581,7 @@ namespace ConnectorWFMV3
 
                         if(!resp_message.IsSuccessStatusCode)
                         {
-                            if (resp_message.StatusCode.ToString().Equals(API_LIMIT_EXCEEDED_ERROR_CODE))
+                            if (((int)resp_message.StatusCode).ToString().Equals(API_LIMIT_EXCEEDED_ERROR_CODE))
                             {
                                 throw new Exception(API_LIMIT_EXCEEDED_ERROR_MESSAGE);
                             }
@@ -648,6 +649,10 @@ namespace ConnectorWFMV3
                     }
                     catch (Exception ex)
                     {
+                        // The limit message is raised above, in this continuation, so the pause
+                        // before the second attempt is made here.
+                        if(ex.Message.Equals(API_LIMIT_EXCEEDED_ERROR_MESSAGE) && DelayInSecondsForWorkflowMaxThrottling > 0 && attempt == 1)
+                            System.Threading.Thread.Sleep(DelayInSecondsForWorkflowMaxThrottling * 1000);
                         if(attempt <= 1) // stop at 2 attempts
                             GetApiXmlAsync(service_name, callback, attempt + 1);
                         else

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Linq;
 using Contracts.Data;
 using Contracts.Data.ImportModel;
@@ -33,6 +34,33 @@ namespace ConnectorWFMV3.Tests
 
             var ex = Assert.Throws<Exception>(() => run.Engine(token: "wrong-token").ConnectionTest());
             Assert.Contains("error status code returned: Unauthorized", ex.Message);
+        }
+
+        [Fact]
+        public void ApiLimitAnswerRaisesTheLimitMessageAndPausesBeforeTheRetry()
+        {
+            var limited = new WfmApi.WfmApiServer(ApiFixture.FreePort(), ConnectorRun.TOKEN, 0);
+            limited.Start();
+            try
+            {
+                var run = new ConnectorRun(limited.BaseUrl);
+                var ex = Assert.Throws<Exception>(() => run.Engine().ConnectionTest());
+                Assert.StartsWith("Due to changes to Workflow Max, the number of calls", ex.Message);
+
+                // The jobs request is retried once, a second after the limit answer
+                SynergyServerScripting.Entities.Server.Settings["CUSTOM_DelayInSecondsForWorkflowMaxThrottling"] = "1";
+                int before = limited.Requests.Count;
+                var watch = Stopwatch.StartNew();
+                ex = Assert.Throws<Exception>(() => run.Engine().ExtractData());
+                Assert.True(watch.ElapsedMilliseconds >= 1000);
+                Assert.StartsWith("Due to changes to Workflow Max", ex.Message);
+                Assert.Equal(2, limited.Requests.Skip(before).Count(r => r.Contains("job.api/list")));
+            }
+            finally
+            {
+                SynergyServerScripting.Entities.Server.Settings.Clear();
+                limited.Stop();
+            }
         }
 
         [Fact]
@@ -136,6 +164,24 @@ namespace ConnectorWFMV3.Tests
             Assert.Equal("https://my.workflowmax.com/client/contactview.aspx?id=d0c0e5b2-0001-4c1e-9a11-jane00000001", _run.Value(acme.StaffContacts[0], "Contact Hyperlink"));
             Assert.Equal("https://my.workflowmax.com/admin/resourceedit.aspx?id=5a0f0000-0001-4c1e-9a11-sam000000001", _run.Value(_model.Contacts[0], "Contact Hyperlink"));
             Assert.Equal("https://my.workflowmax.com/job/jobview.aspx?id=70b00000-0001-4c1e-9a11-job000000001", _run.Value(Job("Warehouse Fitout"), "Job Hyperlink"));
+        }
+
+        [Fact]
+        public void OnlyUnpaidInvoicesDatedInTheWindowAreFetchedInDetail()
+        {
+            // INV-002 is Paid, INV-003 Cancelled, INV-004 has no parseable date, INV-005 is before the window
+            var fetched = _api.Requests.Where(r => r.Contains("invoice.api/get/")).Select(r => r.Substring(r.LastIndexOf('/') + 1)).Distinct().OrderBy(id => id);
+            Assert.Equal(new[] { "INV-001", "INV-006" }, fetched);
+            Assert.True(_run.Logger.Logged("Unable to retrieve invoice date for the invoice with ID of INV-004."));
+        }
+
+        [Fact]
+        public void InvoicePdfConversionIsRefusedByTheLicenceCheckAndLogged()
+        {
+            Assert.True(_run.Logger.Logged("invoice.api/get/INV-001: Unable to convert html to pdf! Error :- The serial key 'YOUR-GEMBOX-LICENSE-KEY' is not valid."));
+            Assert.True(_run.Logger.Logged("invoice.api/get/INV-006: Unable to convert html to pdf!"));
+            Assert.DoesNotContain(Job("Warehouse Fitout").Folders, f => f.Name == "Finance");
+            Assert.Equal(2, _model.Projects.Count);
         }
 
         [Fact]
