@@ -86,29 +86,31 @@ namespace SynergyServerScripting.Connectors
             return data;
         }
 
+        private EntityID? MappedAttribID(string source_field)
+        {
+            return _connector_instance.mappings.FirstOrDefault(m => m.source_field == source_field && m.attributeid != null)?.attributeid;
+        }
+
         // Throws when no attribute is mapped to the source field
         protected EntityID ResolveMappedAttribID(string source_field)
         {
-            var mapping = _connector_instance.mappings.FirstOrDefault(m => m.source_field == source_field && m.attributeid != null);
-            if (mapping == null)
+            var id = MappedAttribID(source_field);
+            if (id == null)
                 throw new Exception($"No attribute is mapped to the source field '{source_field}'.");
-            return mapping.attributeid.Value;
+            return id.Value;
         }
 
+        // Null for an unmapped source field
         protected ImportAttribute CreateAttrib(string source_field, object value)
         {
-            var mapping = _connector_instance.mappings.FirstOrDefault(m => m.source_field == source_field && m.attributeid != null);
-            if (mapping == null)
-                return null;
-            return new ImportAttribute { AttributeID = mapping.attributeid.Value, Value = value };
+            var id = MappedAttribID(source_field);
+            return id == null ? null : new ImportAttribute { AttributeID = id.Value, Value = value };
         }
 
         protected ImportAttribute ResolveMappedAttrib(AttributedImportEntity entity, string source_field)
         {
-            var mapping = _connector_instance.mappings.FirstOrDefault(m => m.source_field == source_field && m.attributeid != null);
-            if (mapping == null)
-                return null;
-            return entity.Attributes.FirstOrDefault(a => a.AttributeID == mapping.attributeid.Value);
+            var id = MappedAttribID(source_field);
+            return id == null ? null : entity.Attributes.FirstOrDefault(a => a.AttributeID == id.Value);
         }
 
         protected bool EntityIsExcluded(ConnectorMappingEntityType entity_type)
