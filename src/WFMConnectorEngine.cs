@@ -399,7 +399,7 @@ namespace ConnectorWFMV3
             var unique_project_attribute_id = ResolveMappedAttribID("Job WorkflowMax ID");
 
             MarkFilterEntityIncluded(data.Companies, c => c.Name.Trim().Equals(company_name_filter, StringComparison.InvariantCultureIgnoreCase) && !string.IsNullOrWhiteSpace(c.Name));
-            MarkFilterEntityIncluded(data.Contacts, c => c.Email.Trim().Equals(contact_email_filter, StringComparison.InvariantCultureIgnoreCase) && !string.IsNullOrWhiteSpace(c.Email));
+            MarkFilterEntityIncluded(data.Contacts, c => !string.IsNullOrWhiteSpace(c.Email) && c.Email.Trim().Equals(contact_email_filter, StringComparison.InvariantCultureIgnoreCase));
             // First throws when a project has no attribute with the mapped "Job WorkflowMax ID"
             // id, and that would stop the whole filtering. Clients and contacts that the matching
             // job refers to through the listed attributes are also included.

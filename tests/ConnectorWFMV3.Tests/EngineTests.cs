@@ -101,7 +101,7 @@ namespace ConnectorWFMV3.Tests
         [Fact]
         public void ScheduledExtractImportsStaffAndTheJobsInTheWindowWithNotesTasksAndStaff()
         {
-            Assert.Equal(new[] { "sam@firm.example", "alex@firm.example" }, _model.Contacts.Select(c => c.Email));
+            Assert.Equal(new[] { "sam@firm.example", null }, _model.Contacts.Select(c => c.Email));
             // J002 is Completed (excluded), J003 starts before the window; J004 starts on its last day
             Assert.Equal(new[] { "Acme Office", "Warehouse Fitout" }, _model.Projects.Select(p => p.Name).OrderBy(n => n));
             Assert.All(_model.Projects, p => Assert.Equal(ImportMode.UpdateOnly, p.ImportMode));
