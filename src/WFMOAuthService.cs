@@ -9,6 +9,7 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
+using SynergyServerScripting.Entities;
 
 namespace ConnectorWFMV3
 {
@@ -56,7 +57,7 @@ namespace ConnectorWFMV3
                     new AuthenticationHeaderValue("Basic", Base64Encode(parameters.Key + ":" + parameters.Secret));
 
                 // .Result blocks the calling thread until the request completes.
-                var response = httpClient.PostAsync(AUTH_URL, encodedParams).Result;
+                var response = httpClient.PostAsync(GetUrl("Custom_WFMAuthUrl", AUTH_URL), encodedParams).Result;
 
                 if (response == null)
                 {
@@ -91,7 +92,7 @@ namespace ConnectorWFMV3
                 httpClient.DefaultRequestHeaders.Authorization =
                     new AuthenticationHeaderValue("Basic", Base64Encode(parameters.Key + ":" + parameters.Secret));
 
-                var response = httpClient.PostAsync(AUTH_URL, encodedParams).Result;
+                var response = httpClient.PostAsync(GetUrl("Custom_WFMAuthUrl", AUTH_URL), encodedParams).Result;
 
                 if (response == null)
                 {
@@ -143,7 +144,7 @@ namespace ConnectorWFMV3
             {
                 httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
-                var response = httpClient.GetAsync(CONNECTIONS_URL).Result;
+                var response = httpClient.GetAsync(GetUrl("Custom_WFMConnectionsUrl", CONNECTIONS_URL)).Result;
 
                 if (response == null)
                 {
@@ -171,6 +172,13 @@ namespace ConnectorWFMV3
 
                 return tenant?.tenantId;
             }
+        }
+
+        // A server custom setting can point a call at another address; blank keeps the fixed one
+        private static string GetUrl(string setting_name, string fixed_url)
+        {
+            var url = Server.GetSetting(setting_name);
+            return string.IsNullOrWhiteSpace(url) ? fixed_url : url;
         }
 
         private static string Base64Encode(string plain_text)

@@ -1,6 +1,7 @@
 // Replacement for the WorkflowMax XML API, for running and testing the connector here: an
 // HttpListener on 127.0.0.1 that answers the calls WFMApiClient makes, each computed from the
-// data file. It wants the Bearer token it was given, and answers 429 once its call limit is used.
+// data file. It wants the Bearer token it was given and the id of the data file's WORKFLOWMAX
+// tenant, and answers 429 once its call limit is used. It also answers the sign-in stand-in's routes.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -20,6 +21,7 @@ namespace WfmApi
         private readonly string _token;
         private readonly int _call_limit;
         private readonly HttpListener _listener = new HttpListener();
+        private readonly SignInService _sign_in;
         private int _call_count = 0;
 
         // Path and query of every request received, in order
@@ -30,6 +32,7 @@ namespace WfmApi
             _data = XElement.Load(data_path ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.xml"));
             _token = token;
             _call_limit = call_limit;
+            _sign_in = new SignInService(token, _data.Element("Tenants"));
             BaseUrl = $"http://127.0.0.1:{port}/";
             _listener.Prefixes.Add(BaseUrl);
         }
@@ -73,10 +76,20 @@ namespace WfmApi
             {
                 bool is_file = path.StartsWith("file/");
                 string token = is_file ? request.QueryString["access-token"] : (request.Headers["Authorization"] ?? "").Replace("Bearer ", "");
-                if (token != _token)
+                if (path == "connect/token" || path == "connections")
+                {
+                    body = _sign_in.Answer(request, path, out status);
+                    content_type = "application/json";
+                }
+                else if (token != _token)
                 {
                     status = 401;
                     body = "Unauthorized";
+                }
+                else if (!is_file && request.Headers["Xero-tenant-id"] != WorkflowMaxTenantId())
+                {
+                    status = 403;
+                    body = "Forbidden";
                 }
                 else if (Interlocked.Increment(ref _call_count) > _call_limit)
                 {
@@ -162,6 +175,11 @@ namespace WfmApi
                     return Invoices().FirstOrDefault(i => (string)i.Element("ID") == id);
             }
             return null;
+        }
+
+        private string WorkflowMaxTenantId()
+        {
+            return (string)_data.Elements("Tenants").Elements("Tenant").First(t => (string)t.Element("TenantType") == "WORKFLOWMAX").Element("TenantId");
         }
 
         private IEnumerable<XElement> Jobs()

@@ -17,6 +17,8 @@ namespace ConnectorWFMV3.Tests
     public class ConnectorRun
     {
         public const string TOKEN = "test-access-token";
+        // The WORKFLOWMAX tenant in the API replacement's data file
+        public const string TENANT = "7e0a0000-0002-4b2c-9d3e-wfm000000002";
 
         public readonly ConnectorInfo Connector;
         public readonly ListLogger Logger = new ListLogger();
@@ -41,7 +43,7 @@ namespace ConnectorWFMV3.Tests
             engine.RequiredServerSettings["WFMRequestTokenCode"] = "request-code";
             engine.RequiredServerSettings["WFMAccessToken"] = token;
             engine.RequiredServerSettings["WFMTokenExpiry"] = DateTime.UtcNow.AddDays(1).ToString("dd/MM/yyyy hh:mm:ss tt", CultureInfo.InvariantCulture);
-            engine.RequiredServerSettings["WFMTenantId"] = "tenant";
+            engine.RequiredServerSettings["WFMTenantId"] = TENANT;
             return engine;
         }
 

@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using Contracts.Data;
 using Contracts.Data.ImportModel;
+using SynergyServerScripting.Entities;
 using Xunit;
 
 namespace ConnectorWFMV3.Tests
@@ -34,6 +36,33 @@ namespace ConnectorWFMV3.Tests
 
             var ex = Assert.Throws<Exception>(() => run.Engine(token: "wrong-token").ConnectionTest());
             Assert.Contains("error status code returned: Unauthorized", ex.Message);
+        }
+
+        [Fact]
+        public void ExpiredTokenIsRefreshedAndAMissingTenantLookedUpAtTheSignInService()
+        {
+            var run = new ConnectorRun(_api.Api.BaseUrl, "Client ID=client", "Client Secret=secret", "Organization Name=Firm Practice");
+            var engine = run.Engine(token: "expired-access-token");
+            engine.RequiredServerSettings["WFMTokenExpiry"] = "";
+            engine.RequiredServerSettings["WFMRefreshToken"] = "refresh-1";
+            engine.RequiredServerSettings["WFMTenantId"] = "";
+            Server.Settings["Custom_WFMAuthUrl"] = _api.Api.BaseUrl + "connect/token";
+            Server.Settings["Custom_WFMConnectionsUrl"] = _api.Api.BaseUrl + "connections";
+            try
+            {
+                engine.ConnectionTest();
+            }
+            finally
+            {
+                Server.Settings.Clear();
+            }
+
+            Assert.Equal(ConnectorRun.TOKEN, engine.RequiredServerSettings["WFMAccessToken"]);
+            Assert.StartsWith("refresh-", engine.RequiredServerSettings["WFMRefreshToken"]);
+            Assert.NotEqual("refresh-1", engine.RequiredServerSettings["WFMRefreshToken"]);
+            // expires_in is 1800 s, and the expiry is kept 5 s early
+            var expiry = DateTime.ParseExact(engine.RequiredServerSettings["WFMTokenExpiry"], "dd/MM/yyyy hh:mm:ss tt", CultureInfo.InvariantCulture);
+            Assert.InRange(expiry, DateTime.UtcNow.AddSeconds(1780), DateTime.UtcNow.AddSeconds(1800));
         }
 
         [Fact]

@@ -67,36 +67,6 @@ namespace ConnectorWFMV3.Tests
         }
 
         [Fact]
-        public void ExpiredTokenIsRefreshedAndWrittenBack()
-        {
-            Store("code-1", "old-access", DateTime.UtcNow.AddMinutes(-1).ToString(DATE_FORMAT, CultureInfo.InvariantCulture), "old-refresh", "tenant-1");
-
-            string token, tenant;
-            _manager.LoadAccessSettings(out token, out tenant);
-
-            Assert.Equal(new[] { "RefreshToken old-refresh" }, _auth.Calls);
-            Assert.Equal("refreshed-access", token);
-            Assert.Equal("refreshed-access", _manager.RequiredServerSettings["WFMAccessToken"]);
-            Assert.Equal("refreshed-refresh", _manager.RequiredServerSettings["WFMRefreshToken"]);
-            Assert.Equal(_auth.Expiry.ToString(DATE_FORMAT, CultureInfo.InvariantCulture), _manager.RequiredServerSettings["WFMTokenExpiry"]);
-        }
-
-        [Fact]
-        public void ValidTokenIsKeptAndAMissingTenantLookedUp()
-        {
-            string expiry = DateTime.UtcNow.AddHours(1).ToString(DATE_FORMAT, CultureInfo.InvariantCulture);
-            Store("code-1", "stored-access", expiry, "", "");
-
-            string token, tenant;
-            _manager.LoadAccessSettings(out token, out tenant);
-
-            Assert.Equal(new[] { "GetTenantId stored-access Firm" }, _auth.Calls);
-            Assert.Equal("stored-access", token);
-            Assert.Equal("looked-up-tenant", tenant);
-            Assert.Equal(expiry, _manager.RequiredServerSettings["WFMTokenExpiry"]);
-        }
-
-        [Fact]
         public void ExpiredWithoutRefreshTokenClearsTheSettingsAndThrows()
         {
             Store("code-1", "old-access", "", "", "tenant-1");
