@@ -52,10 +52,12 @@ namespace WfmApi
             using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
                 form = HttpUtility.ParseQueryString(reader.ReadToEnd());
             string grant_type = form["grant_type"];
-            string grant = grant_type == "authorization_code" ? form["code"] : grant_type == "refresh_token" ? form["refresh_token"] : null;
+            string grant_field = grant_type == "authorization_code" ? "code" : grant_type == "refresh_token" ? "refresh_token" : null;
             status = 400;
-            if (string.IsNullOrWhiteSpace(grant))
-                return Error(grant_type == "authorization_code" || grant_type == "refresh_token" ? "invalid_grant" : "unsupported_grant_type");
+            if (grant_field == null)
+                return Error("unsupported_grant_type");
+            if (string.IsNullOrWhiteSpace(form[grant_field]))
+                return Error("invalid_grant");
             status = 200;
             return JsonConvert.SerializeObject(new
             {

@@ -22,6 +22,7 @@ namespace WfmApi
         private readonly int _call_limit;
         private readonly HttpListener _listener = new HttpListener();
         private readonly SignInService _sign_in;
+        private readonly string _tenant_id;
         private int _call_count = 0;
 
         // Path and query of every request received, in order
@@ -33,6 +34,7 @@ namespace WfmApi
             _token = token;
             _call_limit = call_limit;
             _sign_in = new SignInService(token, _data.Element("Tenants"));
+            _tenant_id = (string)_data.Elements("Tenants").Elements("Tenant").First(t => (string)t.Element("TenantType") == "WORKFLOWMAX").Element("TenantId");
             BaseUrl = $"http://127.0.0.1:{port}/";
             _listener.Prefixes.Add(BaseUrl);
         }
@@ -86,7 +88,7 @@ namespace WfmApi
                     status = 401;
                     body = "Unauthorized";
                 }
-                else if (!is_file && request.Headers["Xero-tenant-id"] != WorkflowMaxTenantId())
+                else if (!is_file && request.Headers["Xero-tenant-id"] != _tenant_id)
                 {
                     status = 403;
                     body = "Forbidden";
@@ -175,11 +177,6 @@ namespace WfmApi
                     return Invoices().FirstOrDefault(i => (string)i.Element("ID") == id);
             }
             return null;
-        }
-
-        private string WorkflowMaxTenantId()
-        {
-            return (string)_data.Elements("Tenants").Elements("Tenant").First(t => (string)t.Element("TenantType") == "WORKFLOWMAX").Element("TenantId");
         }
 
         private IEnumerable<XElement> Jobs()

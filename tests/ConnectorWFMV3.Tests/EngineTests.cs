@@ -77,7 +77,7 @@ namespace ConnectorWFMV3.Tests
                 Assert.StartsWith("Due to changes to Workflow Max, the number of calls", ex.Message);
 
                 // The jobs request is retried once, a second after the limit answer
-                SynergyServerScripting.Entities.Server.Settings["CUSTOM_DelayInSecondsForWorkflowMaxThrottling"] = "1";
+                Server.Settings["CUSTOM_DelayInSecondsForWorkflowMaxThrottling"] = "1";
                 int before = limited.Requests.Count;
                 var watch = Stopwatch.StartNew();
                 ex = Assert.Throws<Exception>(() => run.Engine().ExtractData());
@@ -87,7 +87,7 @@ namespace ConnectorWFMV3.Tests
             }
             finally
             {
-                SynergyServerScripting.Entities.Server.Settings.Clear();
+                Server.Settings.Clear();
                 limited.Stop();
             }
         }
