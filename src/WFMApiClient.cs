@@ -666,10 +666,11 @@ namespace ConnectorWFMV3
         {
             // Downloads bypass PrepareForApiCall, so they neither wait on the throttler nor add to
             // the per-run count. A relative file_url is resolved against BaseAddress, and the
-            // target file is created or overwritten while each step blocks.
+            // target file is created or overwritten while each step blocks. An error status throws
+            // before the file is created.
             using (var request_msg = new HttpRequestMessage(HttpMethod.Get, file_url))
             {
-                using (Stream responsestream = HttpClient.SendAsync(request_msg).Result.Content.ReadAsStreamAsync().Result)
+                using (Stream responsestream = HttpClient.SendAsync(request_msg).Result.EnsureSuccessStatusCode().Content.ReadAsStreamAsync().Result)
                 using (Stream outputstream = new FileStream(filename, FileMode.Create))
                     responsestream.CopyToAsync(outputstream).Wait();
             }
@@ -719,12 +720,12 @@ namespace ConnectorWFMV3
         // replaces certain characters/sequences to make valid XML
         public static string PreprocessXml(string text)
         {
-            // Escape unescaped ampersands and <mailto:...> / <http://...> sequences that are not XML tags
+            // Escape unescaped ampersands (character references such as &#39; stay) and <mailto:...> / <http://...> sequences that are not XML tags
             // e.g. <Comment>Email:email_address@domain.com<mailto:email_address@domain.com></Comment> 
             // should read:
             // <Comment>Email:email_address@domain.com&lt;mailto:email_address@domain.com&gt;</Comment>
 
-            text = Regex.Replace(text, @"&(?!amp;|lt;|gt;|quot;|apos;)", "&amp;");
+            text = Regex.Replace(text, @"&(?!amp;|lt;|gt;|quot;|apos;|#[0-9]+;|#x[0-9a-fA-F]+;)", "&amp;");
             text = Regex.Replace(text, @"<mailto:(.*?)>", "&lt;mailto:$1&gt;");
             text = Regex.Replace(text, @"<http://(.*?)>", "&lt;http://$1&gt;");
 
@@ -761,13 +762,14 @@ namespace ConnectorWFMV3
             var base_url = _connector_instance.configuration.First(c => c.name == "Base API URL").value;
 
             // Create HttpClient instance
+            HttpClient?.Dispose();
             HttpClient = new HttpClient() { BaseAddress = new Uri(base_url) };
             // Applies to every request, including the blocking ones, which can therefore wait up
             // to this long.
             HttpClient.Timeout = TimeSpan.FromMinutes(10);
 
             // The bearer token and tenant id header go out on every request; using a new token
-            // means calling this method again, which replaces the client.
+            // means calling this method again, which disposes the client and replaces it.
             HttpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", access_token);
             HttpClient.DefaultRequestHeaders.Add("Xero-tenant-id", tenant_id);
         }

@@ -11,6 +11,7 @@ using Contracts.Data;
 using System.Xml.XPath;
 using System.Text.RegularExpressions;
 using Contracts.IO;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using SynergyServerScripting.Entities;
@@ -39,6 +40,7 @@ namespace ConnectorWFMV3
         Dictionary<EntityID, string> _existing_contact_wfm_guids = new Dictionary<EntityID, string>();
         HashSet<string> _modified_client_wfm_guids = new HashSet<string>();
         ConcurrentBag<Action> _threaded_requests;
+        readonly object _folders_lock = new object(); // guards the project and folder lists that request callbacks change
         List<string> _excluded_job_states;
         bool _update_jobs_only;
         int _max_concurrent_requests = 60; 
@@ -398,7 +400,7 @@ namespace ConnectorWFMV3
             var project_id_filter = GetTestModeSetting("Job Number").Trim();
             var unique_project_attribute_id = ResolveMappedAttribID("Job WorkflowMax ID");
 
-            MarkFilterEntityIncluded(data.Companies, c => c.Name.Trim().Equals(company_name_filter, StringComparison.InvariantCultureIgnoreCase) && !string.IsNullOrWhiteSpace(c.Name));
+            MarkFilterEntityIncluded(data.Companies, c => !string.IsNullOrWhiteSpace(c.Name) && c.Name.Trim().Equals(company_name_filter, StringComparison.InvariantCultureIgnoreCase));
             MarkFilterEntityIncluded(data.Contacts, c => !string.IsNullOrWhiteSpace(c.Email) && c.Email.Trim().Equals(contact_email_filter, StringComparison.InvariantCultureIgnoreCase));
             // First throws when a project has no attribute with the mapped "Job WorkflowMax ID"
             // id, and that would stop the whole filtering. Clients and contacts that the matching
@@ -902,7 +904,8 @@ namespace ConnectorWFMV3
                     {
                         var files = documents_xml.Descendants("Document").Select(document_xml => CreateDocumentFile(document_xml, job_id, job_guid, documents_folder_path)).ToList();
                         if (files.Count > 0)
-                            GetOrCreateJobFolder(project, documents_folder_path, "Documents").Files.AddRange(files);
+                            lock (_folders_lock)
+                                GetOrCreateJobFolder(project, documents_folder_path, "Documents").Files.AddRange(files);
                     });
                 };
                 _threaded_requests.Add(d);
@@ -970,11 +973,10 @@ namespace ConnectorWFMV3
         string GetCustomFieldValueElement(string source_field)
         {
 
-            // The field name is put directly into the XPath, so a name containing an apostrophe
-            // breaks the query. The method needs CustomFieldXml, which is only loaded when custom
-            // fields are mapped.
-            string req = $@"/Response/CustomFieldDefinitions/CustomFieldDefinition[Name='{source_field}']/ValueElement";
-            var elts = CustomFieldXml.XPathSelectElements(req);
+            // The field name is compared outside the XPath, so a name may hold any character. The
+            // method needs CustomFieldXml, which is only loaded when custom fields are mapped.
+            string req = "/Response/CustomFieldDefinitions/CustomFieldDefinition";
+            var elts = CustomFieldXml.XPathSelectElements(req).Where(d => (string)d.Element("Name") == source_field).Elements("ValueElement");
             var elt = elts.FirstOrDefault();
             if (elt == null)
                 return null;
@@ -1032,7 +1034,7 @@ namespace ConnectorWFMV3
             var associations = new List<Contracts.Data.ImportModel.Association>();
             foreach(var staff_xml in parent.XPathSelectElements("Assigned/Staff"))
             {
-                var contact = staff_xml.GetEntityFromDict<Contracts.Data.ImportModel.Contact>("ID", _contacts_by_id);
+                var contact = staff_xml.GetEntityFromDict<Contracts.Data.ImportModel.Contact>("UUID", _contacts_by_id);
                 if (contact != null)
                 {
                     var association = new Contracts.Data.ImportModel.Association
@@ -1110,7 +1112,7 @@ namespace ConnectorWFMV3
                     bool is_multi_line = IsMultiLineTextField(source_field);
 
                     string value = custom_field.GetValue<string>(value_element);
-                    if (is_multi_line)
+                    if (is_multi_line && value != null)
                         value = Regex.Replace(value , @"[\r\n]" , " ");
                     var attribute = CreateAttrib(source_field, value);
                     // CreateAttrib may return null when the field is not mapped, and in that case
@@ -1124,8 +1126,8 @@ namespace ConnectorWFMV3
         // If a Custom Field contains newline characters, we must strip them or the importer will break
         bool IsMultiLineTextField(string source_field)
         {
-            string req = $@"/Response/CustomFieldDefinitions/CustomFieldDefinition[Name='{source_field}']/Type";
-            var elts = CustomFieldXml.XPathSelectElements(req);
+            string req = "/Response/CustomFieldDefinitions/CustomFieldDefinition";
+            var elts = CustomFieldXml.XPathSelectElements(req).Where(d => (string)d.Element("Name") == source_field).Elements("Type");
             var elt = elts.FirstOrDefault();
             if (elt == null)
                 return false;
@@ -1320,7 +1322,8 @@ namespace ConnectorWFMV3
                             // An invoice tied to a job that was not imported in this run, for
                             // example because it was excluded or outside the date window, is
                             // dropped instead of being filed in the default project.
-                            job = job_xml.GetEntityByAttribute<Contracts.Data.ImportModel.Project>("ID", _import_model.Projects, unique_project_attribute_id);
+                            lock (_folders_lock)
+                                job = job_xml.GetEntityByAttribute<Contracts.Data.ImportModel.Project>("ID", _import_model.Projects, unique_project_attribute_id);
                             if (job == null)
                             {
                                 string jobId = job_xml.GetValue<string>("ID");
@@ -1382,7 +1385,7 @@ namespace ConnectorWFMV3
                             // The last column shows the API's Amount, which comes from unit price.
                             float total = quantity * unit_cost;
 
-                            html_builder.Append(String.Format("<TR><TD>{0}</TD><TD>{1}</TD><TD>{2}</TD><TD>{3}</TD><TD>{4}</TD><TD>{5}</TD></TR>", cost_xml.GetValue<string>("Description"), cost_xml.GetValue<string>("Quantity"), cost_xml.GetValue<string>("UnitCost"), total, cost_xml.GetValue<string>("UnitPrice"), cost_xml.GetValue<string>("Amount")));
+                            html_builder.Append(String.Format("<TR><TD>{0}</TD><TD>{1}</TD><TD>{2}</TD><TD>{3}</TD><TD>{4}</TD><TD>{5}</TD></TR>", WebUtility.HtmlEncode(cost_xml.GetValue<string>("Description")), cost_xml.GetValue<string>("Quantity"), cost_xml.GetValue<string>("UnitCost"), total, cost_xml.GetValue<string>("UnitPrice"), cost_xml.GetValue<string>("Amount")));
                         }
                         html_builder.AppendLine("</TABLE>");
 
@@ -1394,7 +1397,7 @@ namespace ConnectorWFMV3
                         html_builder.Append(String.Format("<TR><TD><b>{0}</b></TD><TD><b>{1}</b></TD><TD><b>{2}</b></TD><TD><b>{3}</b></TD></TR>", "Name", "Description", "Minutes", "Amount"));
                         foreach (var task_xml in invoice_element.XPathSelectElements(task))
                         {
-                            html_builder.Append(String.Format("<TR><TD>{0}</TD><TD>{1}</TD><TD>{2}</TD><TD>{3}</TD></TR>", task_xml.GetValue<string>("Name"), task_xml.GetValue<string>("Description"), task_xml.GetValue<string>("Minutes"), task_xml.GetValue<string>("Amount")));
+                            html_builder.Append(String.Format("<TR><TD>{0}</TD><TD>{1}</TD><TD>{2}</TD><TD>{3}</TD></TR>", WebUtility.HtmlEncode(task_xml.GetValue<string>("Name")), WebUtility.HtmlEncode(task_xml.GetValue<string>("Description")), task_xml.GetValue<string>("Minutes"), task_xml.GetValue<string>("Amount")));
                         }
                         html_builder.AppendLine("</TABLE>");
 
@@ -1437,30 +1440,35 @@ namespace ConnectorWFMV3
                         ret.IdentifyByAttribute(ResolveMappedAttrib(ret, "File WorkflowMax ID"));
 
 
-                        if (job != null)
+                        // Invoice and document callbacks run at once and change the same project and
+                        // folder lists
+                        lock (_folders_lock)
                         {
-                            Folder folder = GetOrCreateJobFolder(job, job_folder_path, "Invoices");
-
-                            if (folder != null)
+                            if (job != null)
                             {
-                                if (folder.Files == null)
+                                Folder folder = GetOrCreateJobFolder(job, job_folder_path, "Invoices");
+
+                                if (folder != null)
                                 {
-                                    folder.Files = new List<Contracts.Data.ImportModel.File>();
+                                    if (folder.Files == null)
+                                    {
+                                        folder.Files = new List<Contracts.Data.ImportModel.File>();
+                                    }
+
+                                    folder.Files.Add(file);
+                                }
+                                else
+                                {
+                                    _logger.LogMessage($"Unable to add invoice to folder using invoice folder path {job_folder_path}", LogLevel.Error);
                                 }
 
-                                folder.Files.Add(file);
                             }
                             else
                             {
-                                _logger.LogMessage($"Unable to add invoice to folder using invoice folder path {job_folder_path}", LogLevel.Error);
+                                // The "Invoices" argument is used for lookup, but the folder is always
+                                // created under the name "Invoices".
+                                AddFileToDefaultProject(file, "Invoices");
                             }
-
-                        }
-                        else
-                        {
-                            // The "Invoices" argument is used for lookup, but the folder is always
-                            // created under the name "Invoices".
-                            AddFileToDefaultProject(file, "Invoices");
                         }
 
                     });
@@ -1476,8 +1484,8 @@ namespace ConnectorWFMV3
             var folder_names = folder_path.Split('/');
             var folders = job.Folders;
             Folder folder = null;
-            // Several invoice and document callbacks for the same job can run at once and
-            // change job.Folders and folder.Files without a lock.
+            // Several invoice and document callbacks for the same job can run at once, so callers
+            // hold _folders_lock while they change job.Folders and folder.Files.
             for (int i = 0; i < folder_names.Length; i++)
             {
                 folder = folders.FirstOrDefault(f => f.Name == folder_names[i]);
@@ -1505,8 +1513,8 @@ namespace ConnectorWFMV3
             for (int i = 0; i < entries.Count; i += 2)
             {
                 // Entries are read as label/value pairs, so the list must have an even count. An
-                // odd count makes entries[i + 1] go past the end.
-                html_builder.Append(String.Format("<TD><b>{0}</b></TD><TD>{1}</TD>", entries[i], entries[i + 1]));
+                // odd count makes entries[i + 1] go past the end. Values are encoded as HTML text.
+                html_builder.Append(String.Format("<TD><b>{0}</b></TD><TD>{1}</TD>", entries[i], WebUtility.HtmlEncode(entries[i + 1])));
             }
 
             html_builder.AppendLine("</TR>");

@@ -155,6 +155,7 @@ namespace ConnectorWFMV3
 
         private void ClearTokenSettings()
         {
+            _server_settings[REQUEST_TOKEN_CODE_SETTING] = string.Empty;
             _server_settings[ACCESS_TOKEN_SETTING] = string.Empty;
             _server_settings[REFRESH_TOKEN_SETTING] = string.Empty;
             _server_settings[TOKEN_EXPIRY_SETTING] = string.Empty;

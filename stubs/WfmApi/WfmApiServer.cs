@@ -103,7 +103,10 @@ namespace WfmApi
                     body = GetDocumentContent(path.Split('/'));
                     content_type = "application/octet-stream";
                     if (body == null)
+                    {
                         status = 404;
+                        body = "Not found";
+                    }
                 }
                 else
                 {

@@ -167,7 +167,8 @@ namespace ConnectorWFMV3.Tests
             Assert.DoesNotContain(_api.Requests, r => r.Contains("bob000000002"));
 
             var job = Job("Warehouse Fitout");
-            Assert.Equal("Loading dock at rear Parking on street", _run.Value(job, "Site Notes"));
+            // A field name with an apostrophe, on a multi-line field
+            Assert.Equal("Loading dock at rear Parking on street", _run.Value(job, "Foreman's Notes"));
             Assert.Equal("300", _run.Value(job, "Hours Budget"));
             Assert.Equal("10", _run.Value(job.Tasks[0], "Hours Budget"));
             Assert.Equal("95.50", _run.Value(job.Tasks[0], "Rate"));
@@ -229,6 +230,8 @@ namespace ConnectorWFMV3.Tests
             Assert.Equal("Ground floor layout", _run.Value(plan, "File Description"));
             Assert.Equal("J001-Documents-Docs/Site-Floor Plan", _run.Value(plan, "File WorkflowMax ID"));
             Assert.Same(_model.Contacts[0], _run.Value(plan, "File Created By"));
+            // The file of Acme Office's one document is not found
+            Assert.True(_run.Logger.Logged("job.api/documents/J004: Response status code does not indicate success: 404"));
             Assert.Empty(Job("Acme Office").Folders);
         }
 
