@@ -105,7 +105,7 @@ namespace ConnectorWFMV3
                                 List<ConnectorManualModeSetting> test_mode_settings, ConnectorRunType connector_run_type)
         {
             // Set protocol to Tls1.2 explicitly, otherwise errors connecting to WFM, see QIK-1990 (06/07/2017, officially decommissioning TLS 1.0)
-            ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
             _connector_instance = connector_instance;
             _logger = logger;
@@ -188,7 +188,7 @@ namespace ConnectorWFMV3
                 test_mode_setting_values = _test_mode_settings.Where(s => s.Name == test_mode_setting_name && s.Value != null).Select(s => s.Value).ToList();
 
             // test mode is when the connector is manually run and test jobs/clients/staff are manually provided
-            return _connector_run_type == ConnectorRunType.Manual ? true : false;
+            return _connector_run_type == ConnectorRunType.Manual;
         }
 
         private XDocument GetSingleJobXml(string job_number)
@@ -216,16 +216,16 @@ namespace ConnectorWFMV3
             XDocument all_jobs_xml = null; 
 
             var responses = new ConcurrentQueue<XDocument>(); // thread safe
-            var connector_config_properties = _connector_instance.configuration.FirstOrDefault(c => c.name == "Job Call Size");
+            var job_call_size_setting = _connector_instance.configuration.FirstOrDefault(c => c.name == "Job Call Size");
             
             // Months per request; a non-integer setting throws rather than falling back, while a
             // blank or missing setting keeps 12.
             int api_call_size = 12; // default to 12 months
-            if(connector_config_properties != null && !string.IsNullOrWhiteSpace(connector_config_properties.value))
+            if(job_call_size_setting != null && !string.IsNullOrWhiteSpace(job_call_size_setting.value))
             {
-                if (!int.TryParse(connector_config_properties.value, out api_call_size))
+                if (!int.TryParse(job_call_size_setting.value, out api_call_size))
                     throw new Exception(string.Format("The '{0}' configuration value of '{1}' was unable to be converted to an integer value. Skipping jobs for now, otherwise leave blank to use default value.", 
-                        "Job Call Size", connector_config_properties.value));
+                        "Job Call Size", job_call_size_setting.value));
             }                                                        
                 
             // loop to get all the API call size date ranges we need and load their service names into the date_ranges list
@@ -369,7 +369,7 @@ namespace ConnectorWFMV3
             else{
                 // jobs_xml not used here, the client API endpoints return all client data
 
-                string service_name = modified_since == null ? ALL_CLIENTS_SERVICE : string.Format(MODIFIED_SINCE_CLIENTS_SERVICE, ((DateTime) modified_since).ToString("yyyy-MM-dd'T'HH:mm:ss"));
+                string service_name = modified_since == null ? ALL_CLIENTS_SERVICE : string.Format(MODIFIED_SINCE_CLIENTS_SERVICE, modified_since.Value.ToString("yyyy-MM-dd'T'HH:mm:ss"));
                 // The nullable date is sent as its own clock value, without any time-zone
                 // conversion.
                 return GetApiXml(service_name);
@@ -595,9 +595,9 @@ namespace ConnectorWFMV3
                         {  
                             try
                             {
-                                string tables_text = read_task.Result;
+                                string response_text = read_task.Result;
                                 _logger.LogMessage("Called " + base_url + service_name, LogLevel.INFO);
-                                XDocument xml = ParseXml(tables_text);
+                                XDocument xml = ParseXml(response_text);
 
                                 CheckXDoc(xml);
 
@@ -627,7 +627,7 @@ namespace ConnectorWFMV3
                                     // blocks the continuation's thread for that long.
                                     if(read_ex.Message.Equals(API_LIMIT_EXCEEDED_ERROR_MESSAGE) && DelayInSecondsForWorkflowMaxThrottling > 0 && attempt == 1)
                                     {
-                                        System.Threading.Thread.Sleep(DelayInSecondsForWorkflowMaxThrottling * 1000);
+                                        Thread.Sleep(DelayInSecondsForWorkflowMaxThrottling * 1000);
                                     }
 
                                     GetApiXmlAsync(service_name, callback, attempt + 1);
@@ -652,7 +652,7 @@ namespace ConnectorWFMV3
                         // The limit message is raised above, in this continuation, so the pause
                         // before the second attempt is made here.
                         if(ex.Message.Equals(API_LIMIT_EXCEEDED_ERROR_MESSAGE) && DelayInSecondsForWorkflowMaxThrottling > 0 && attempt == 1)
-                            System.Threading.Thread.Sleep(DelayInSecondsForWorkflowMaxThrottling * 1000);
+                            Thread.Sleep(DelayInSecondsForWorkflowMaxThrottling * 1000);
                         if(attempt <= 1) // stop at 2 attempts
                             GetApiXmlAsync(service_name, callback, attempt + 1);
                         else
@@ -684,8 +684,7 @@ namespace ConnectorWFMV3
             StringBuilder stringBuilder = new StringBuilder(ex.InnerExceptions.Count + " inner exceptions: ");
             for (int i = 0; i < ex.InnerExceptions.Count; i++)
             {
-                Exception inEx = ex.InnerExceptions[i];
-                stringBuilder.AppendFormat("{0}. {1} ", i + 1, inEx.Message);
+                stringBuilder.AppendFormat("{0}. {1} ", i + 1, ex.InnerExceptions[i].Message);
             }
 
             return stringBuilder.ToString();
@@ -734,11 +733,9 @@ namespace ConnectorWFMV3
 
         public void TestConnection()
         {
-            XDocument xdoc;
-            
             // Uses the blocking path, so any HTTP, parse or status failure throws from GetApiXml
             // before the null check is reached.
-            xdoc = GetApiXml(string.Format(ALL_JOBS_SERVICE, DateTime.Now.Year)); //attempts to get all jobs for the current year
+            XDocument xdoc = GetApiXml(string.Format(ALL_JOBS_SERVICE, DateTime.Now.Year)); //attempts to get all jobs for the current year
 
             if (xdoc == null || xdoc.Root == null)
                 throw new Exception("Could not retrieve WorkflowMax data. See log for details.");
