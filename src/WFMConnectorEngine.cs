@@ -507,7 +507,7 @@ namespace ConnectorWFMV3
 
             var company = new Contracts.Data.ImportModel.Company
             {
-                Name = client_xml.GetValue<string>("Name")
+                Name = client_name
             };
             company.Attributes = AttributeList.Create(new[]
             {
@@ -525,13 +525,12 @@ namespace ConnectorWFMV3
                 CreateAttrib("Client Hyperlink", GetClientLink(client_guid))
             });
             company.StaffContacts = contacts;
-            var ret = company;
 
             // Identification order is GUID, then numeric ID when there is one, then Name.
-            ret.IdentifyByAttribute(ResolveMappedAttrib(ret, "Client WorkflowMax GUID"));
+            company.IdentifyByAttribute(ResolveMappedAttrib(company, "Client WorkflowMax GUID"));
             if(!string.IsNullOrWhiteSpace(client_id))
-                ret.IdentifyByAttribute(ResolveMappedAttrib(ret, "Client WorkflowMax ID"));
-            ret.IdentifyByProperty("Name");
+                company.IdentifyByAttribute(ResolveMappedAttrib(company, "Client WorkflowMax ID"));
+            company.IdentifyByProperty("Name");
 
             if(_connector_instance != null && _connector_instance.configuration != null)
             {
@@ -565,14 +564,14 @@ namespace ConnectorWFMV3
                 }
             }
             
-            _companies_by_name.Add(client_name, ret);
+            _companies_by_name.Add(client_name, company);
 
             if (!string.IsNullOrWhiteSpace(client_guid) && !_companies_by_id.ContainsKey(client_guid))
             {
-                _companies_by_id.Add(client_guid, ret);
+                _companies_by_id.Add(client_guid, company);
             }
             
-            return ret;
+            return company;
         }
 
         string GetClientLink(string id)
@@ -692,7 +691,7 @@ namespace ConnectorWFMV3
             {
                 FirstName = firstName,
                 LastName = lastname,
-                Email = contact_xml.GetValue<string>("Email"),
+                Email = email,
             };
             contact.Attributes = AttributeList.Create(new[]
             {
@@ -708,12 +707,10 @@ namespace ConnectorWFMV3
                 CreateAttrib("Contact Hyperlink", link),
             });
 
-            var ret = contact;
-            
-            ret.IdentifyByAttribute(ResolveMappedAttrib(ret, "Contact WorkflowMax GUID"));
+            contact.IdentifyByAttribute(ResolveMappedAttrib(contact, "Contact WorkflowMax GUID"));
             if(!string.IsNullOrWhiteSpace(contact_id))
-                ret.IdentifyByAttribute(ResolveMappedAttrib(ret, "Contact WorkflowMax ID"));
-            ret.IdentifyByProperty("FirstName|LastName|Email");
+                contact.IdentifyByAttribute(ResolveMappedAttrib(contact, "Contact WorkflowMax ID"));
+            contact.IdentifyByProperty("FirstName|LastName|Email");
 
             // Outside test mode, a contact with no GUID never gets a custom-field request, and
             // neither does one whose GUID already belongs to a local contact.
@@ -734,20 +731,20 @@ namespace ConnectorWFMV3
 
             }
 
-            _contacts_by_name_and_email.Add(key, ret);
+            _contacts_by_name_and_email.Add(key, contact);
             if (!string.IsNullOrWhiteSpace(contact_guid) && !_contacts_by_id.ContainsKey(contact_guid))
             {
-                _contacts_by_id.Add(contact_guid, ret);
+                _contacts_by_id.Add(contact_guid, contact);
             }
             // Only the first contact with a given full name is kept under that name. Note authors
             // are looked up here by name, so a note by someone who shares a name gets the first
             // one.
             if (!_contacts_by_name.ContainsKey(full_name))
             {
-                _contacts_by_name.Add(full_name, ret);
+                _contacts_by_name.Add(full_name, contact);
             }
 
-            return ret;
+            return contact;
         }
 
         string GetStaffLink(string id)
@@ -867,19 +864,18 @@ namespace ConnectorWFMV3
                 }),
                 Notes = notes
             };
-            var ret = project;
-            ret.IdentifyByAttribute(ResolveMappedAttrib(ret, "Job WorkflowMax GUID"));
-            ret.IdentifyByAttribute(ResolveMappedAttrib(ret, "Job WorkflowMax ID"));
-            ret.IdentifyByProperty("Name");
+            project.IdentifyByAttribute(ResolveMappedAttrib(project, "Job WorkflowMax GUID"));
+            project.IdentifyByAttribute(ResolveMappedAttrib(project, "Job WorkflowMax ID"));
+            project.IdentifyByProperty("Name");
             
             // In update-only mode jobs that do not exist yet are not created. Test runs ignore the
             // setting so that a test job can still be imported.
             if(_update_jobs_only && _connector_run_type != ConnectorRunType.Test)
             {
-                ret.ImportMode = ImportMode.UpdateOnly;
+                project.ImportMode = ImportMode.UpdateOnly;
             }
 
-            ret.Associations = CreateStaffAssociations(job_xml);
+            project.Associations = CreateStaffAssociations(job_xml);
 
             if (CustomFieldsAreMapped(ConnectorMappingEntityType.Job))
             {
@@ -922,7 +918,7 @@ namespace ConnectorWFMV3
                     {
                         task_list.Add(CreateTask(task_xml));
                     }
-                    ret.Tasks = task_list;
+                    project.Tasks = task_list;
                 } catch (Exception ex)
                 {
                     _logger.LogMessage("Error importing Tasks: " + ex.Message + ". Skipping all Tasks records for this job", LogLevel.Error);
@@ -957,7 +953,7 @@ namespace ConnectorWFMV3
                     // This returns true when any mapping to an attribute shares a source field
                     // with any default custom field. That check does not depend on entity_type,
                     // which only decides whether the step is reached.
-                    if(_connector_instance.mappings.SelectMany(m => _connector_instance.custom_field_default_mappings, (Contracts.Data.ConnectorMappingInfo m, Contracts.Data.ConnectorDefaultMapping f) => new { m = m, f = f }).Where(a => a.m.source_field == a.f.source_field && a.m.attributeid != null).Select(a => a.f).Any())
+                    if((from m in _connector_instance.mappings from f in _connector_instance.custom_field_default_mappings where m.source_field == f.source_field && m.attributeid != null select f).Any())
                     {
                         return true;
                     }
@@ -1003,7 +999,7 @@ namespace ConnectorWFMV3
             if (!Directory.Exists(download_folder)) Directory.CreateDirectory(download_folder);
             string local_path = Path.Combine(download_folder, Guid.NewGuid().ToString());
 
-            string req = document_xml.GetValue<string>("URL") + "&access-token=" + _token;
+            string req = url + "&access-token=" + _token;
                 
             _wfm_api_client.Download(req, local_path);
 
@@ -1022,10 +1018,9 @@ namespace ConnectorWFMV3
                     CreateAttrib("File Created By", creator_match)
                 })
             };
-            var ret = file;
-            ret.IdentifyByAttribute(ResolveMappedAttrib(ret, "File WorkflowMax ID"));
+            file.IdentifyByAttribute(ResolveMappedAttrib(file, "File WorkflowMax ID"));
 
-            return ret;
+            return file;
         }
 
         // Create a list of associations for a particular entity
@@ -1070,16 +1065,15 @@ namespace ConnectorWFMV3
                     CreateAttrib("Task Actual Minutes", task_xml.GetValue<int>("ActualMinutes"))
                 })
             };
-            var ret = task;
-            ret.IdentifyByAttribute(ResolveMappedAttrib(ret, "Task WorkflowMax GUID"));
+            task.IdentifyByAttribute(ResolveMappedAttrib(task, "Task WorkflowMax GUID"));
             if(!string.IsNullOrWhiteSpace(task_id))
-                ret.IdentifyByAttribute(ResolveMappedAttrib(ret, "Task WorkflowMax ID"));
+                task.IdentifyByAttribute(ResolveMappedAttrib(task, "Task WorkflowMax ID"));
 
             if (task_xml.Element("StartDate") != null)
-                ret.StartDate = task_xml.GetValue<DateTime>("StartDate").ToUniversalTime();
+                task.StartDate = task_xml.GetValue<DateTime>("StartDate").ToUniversalTime();
 
             if (task_xml.Element("DueDate") != null)
-                ret.DueDate = task_xml.GetValue<DateTime>("DueDate").ToUniversalTime();
+                task.DueDate = task_xml.GetValue<DateTime>("DueDate").ToUniversalTime();
 
             // Task custom fields are skipped in test runs, unlike the other entity types.
             if (CustomFieldsAreMapped(ConnectorMappingEntityType.Task) && _connector_run_type != ConnectorRunType.Test)
@@ -1094,7 +1088,7 @@ namespace ConnectorWFMV3
                 _threaded_requests.Add(t);
             }
            
-            return ret;
+            return task;
         }
 
         // Takes all custom fields from a custom_fields_xml snippet, creates attributes from them on a specified target 
@@ -1237,7 +1231,7 @@ namespace ConnectorWFMV3
         // Create a list of values from the options of a drop-down custom field
         List<string> CreateEnumListFromCustomField(string name, XElement custom_field_xml)
         {
-            var values = new List<string>();;
+            var values = new List<string>();
 
             string custom_list_options = custom_field_xml.GetValue<string>("Options");
 
@@ -1435,9 +1429,8 @@ namespace ConnectorWFMV3
                         CreateAttrib("File WorkflowMax GUID", invoice_guid)
                     })
                         };
-                        var ret = file;
-                        ret.IdentifyByAttribute(ResolveMappedAttrib(ret, "File WorkflowMax GUID"));
-                        ret.IdentifyByAttribute(ResolveMappedAttrib(ret, "File WorkflowMax ID"));
+                        file.IdentifyByAttribute(ResolveMappedAttrib(file, "File WorkflowMax GUID"));
+                        file.IdentifyByAttribute(ResolveMappedAttrib(file, "File WorkflowMax ID"));
 
 
                         // Invoice and document callbacks run at once and change the same project and
@@ -1548,8 +1541,7 @@ namespace ConnectorWFMV3
                 _import_model.Projects.Add(proj);
             }
 
-            Contracts.Data.ImportModel.Folder folder = null;
-            folder = proj.Folders.FirstOrDefault(f => f.Name == folder_name);
+            Contracts.Data.ImportModel.Folder folder = proj.Folders.FirstOrDefault(f => f.Name == folder_name);
             if (folder == null)
             {
                 var attributeList = AttributeList.Create(new[]
