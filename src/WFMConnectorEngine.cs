@@ -165,10 +165,10 @@ namespace ConnectorWFMV3
             var max_concurrent_setting = Server.GetSetting("Custom_WFMMaxConcurrentRequests");
             if (!string.IsNullOrWhiteSpace(max_concurrent_setting))
             {
-                int mc;
-                if (int.TryParse(max_concurrent_setting, out mc))
+                int max_concurrent;
+                if (int.TryParse(max_concurrent_setting, out max_concurrent))
                 {
-                    _max_concurrent_requests = mc;
+                    _max_concurrent_requests = max_concurrent;
                 }
             }
 
@@ -365,8 +365,8 @@ namespace ConnectorWFMV3
             try
             {
                 // Run HTTP requests
-                LimitedConcurrencyLevelTaskScheduler lcts = new LimitedConcurrencyLevelTaskScheduler(_max_concurrent_requests);
-                TaskFactory factory = new TaskFactory(System.Threading.CancellationToken.None, TaskCreationOptions.None, TaskContinuationOptions.None, lcts);
+                LimitedConcurrencyLevelTaskScheduler scheduler = new LimitedConcurrencyLevelTaskScheduler(_max_concurrent_requests);
+                TaskFactory factory = new TaskFactory(System.Threading.CancellationToken.None, TaskCreationOptions.None, TaskContinuationOptions.None, scheduler);
                 // Each action catches and logs its own exception, so one failing request does not
                 // stop the rest or cause WaitAll to throw. At most _max_concurrent_requests run at
                 // the same time.
@@ -777,13 +777,13 @@ namespace ConnectorWFMV3
                 if(utcdate >= _earliest_note_date)
                 { 
 
-                    var by = note.GetEntityFromDict<Contracts.Data.ImportModel.Contact>("CreatedBy", _contacts_by_name);
+                    var author = note.GetEntityFromDict<Contracts.Data.ImportModel.Contact>("CreatedBy", _contacts_by_name);
                     // Notes whose author cannot be matched by name are given a fixed placeholder
                     // contact. The placeholder is included in test mode so that notes always have
                     // a sender.
-                    if(by == null)
+                    if(author == null)
                     {
-                        by = new Contracts.Data.ImportModel.Contact
+                        author = new Contracts.Data.ImportModel.Contact
                         {
                             FirstName = "WorkflowMax",
                             LastName = "User",
@@ -795,21 +795,21 @@ namespace ConnectorWFMV3
                             }),
                             IncludedInTestMode = true
                         };
-                        by.IdentifyByAttribute(ResolveMappedAttrib(by, "Contact WorkflowMax GUID"));
-                        by.IdentifyByAttribute(ResolveMappedAttrib(by, "Contact WorkflowMax ID"));
+                        author.IdentifyByAttribute(ResolveMappedAttrib(author, "Contact WorkflowMax GUID"));
+                        author.IdentifyByAttribute(ResolveMappedAttrib(author, "Contact WorkflowMax ID"));
                     }
 
-                    var task_note = new Contracts.Data.ImportModel.ProjectNote
+                    var project_note = new Contracts.Data.ImportModel.ProjectNote
                     {
                         Subject = note.GetValue<string>("Title"),
                         Body = note.GetValue<string>("Text"),
-                        From = by,
+                        From = author,
                         ExternalID = note.GetValue<string>("UUID"),
                         CreatedDate = utcdate,
                         IncludedInTestMode = true
                     };
-                    task_note.IdentifyByProperty("ExternalID");
-                    notes.Add(task_note);
+                    project_note.IdentifyByProperty("ExternalID");
+                    notes.Add(project_note);
                 }
             }
 
@@ -929,15 +929,15 @@ namespace ConnectorWFMV3
         }
 
         // Removes characters that are invalid for Windows file naming
-        string RemoveInvalidWindowsCharacters(string project_name)
+        string RemoveInvalidWindowsCharacters(string name)
         {
             foreach (var c in Path.GetInvalidPathChars().Union(Path.GetInvalidFileNameChars()))
             {
                 // Each invalid character becomes a space, not an empty string, so "A/B" becomes "A
                 // B".
-                project_name = project_name.Replace(c , ' ');
+                name = name.Replace(c , ' ');
             }
-            return project_name;
+            return name;
         }
 
         // Returns true if custom fields are mapped
@@ -999,9 +999,9 @@ namespace ConnectorWFMV3
             if (!Directory.Exists(download_folder)) Directory.CreateDirectory(download_folder);
             string local_path = Path.Combine(download_folder, Guid.NewGuid().ToString());
 
-            string req = url + "&access-token=" + _token;
+            string download_url = url + "&access-token=" + _token;
                 
-            _wfm_api_client.Download(req, local_path);
+            _wfm_api_client.Download(download_url, local_path);
 
             var file = new Contracts.Data.ImportModel.File()
             {
@@ -1177,15 +1177,15 @@ namespace ConnectorWFMV3
                         // Ignore attributes that will not work with attribute mapping
                         if(valid_attribute_types.Any())
                         {
-                            bool c = cfd.GetValue<bool>("UseClient");
-                            bool cc = cfd.GetValue<bool>("UseContact");
-                            bool j = cfd.GetValue<bool>("UseJob");
-                            bool t = cfd.GetValue<bool>("UseJobTask");
+                            bool use_client = cfd.GetValue<bool>("UseClient");
+                            bool use_contact = cfd.GetValue<bool>("UseContact");
+                            bool use_job = cfd.GetValue<bool>("UseJob");
+                            bool use_task = cfd.GetValue<bool>("UseJobTask");
 
-                            if (c) ret.Add(new ConnectorCustomField(ConnectorMappingEntityType.Client, name, name, valid_attribute_types, list_values));
-                            if (cc) ret.Add(new ConnectorCustomField(ConnectorMappingEntityType.Contact, name, name, valid_attribute_types, list_values));
-                            if (j) ret.Add(new ConnectorCustomField(ConnectorMappingEntityType.Job, name, name, valid_attribute_types, list_values));
-                            if (t) ret.Add(new ConnectorCustomField(ConnectorMappingEntityType.Task, name, name, valid_attribute_types, list_values));
+                            if (use_client) ret.Add(new ConnectorCustomField(ConnectorMappingEntityType.Client, name, name, valid_attribute_types, list_values));
+                            if (use_contact) ret.Add(new ConnectorCustomField(ConnectorMappingEntityType.Contact, name, name, valid_attribute_types, list_values));
+                            if (use_job) ret.Add(new ConnectorCustomField(ConnectorMappingEntityType.Job, name, name, valid_attribute_types, list_values));
+                            if (use_task) ret.Add(new ConnectorCustomField(ConnectorMappingEntityType.Task, name, name, valid_attribute_types, list_values));
                         }
                     }
                 } catch(Exception ex)
@@ -1368,9 +1368,9 @@ namespace ConnectorWFMV3
 
                         // Job-linked invoices nest costs and tasks under the job element, so the
                         // XPath prefix depends on whether a job was found.
-                        string cost = job != null ? "Jobs/Job/Costs/Cost" : "Costs/Cost";
+                        string cost_path = job != null ? "Jobs/Job/Costs/Cost" : "Costs/Cost";
 
-                        foreach (var cost_xml in invoice_element.XPathSelectElements(cost))
+                        foreach (var cost_xml in invoice_element.XPathSelectElements(cost_path))
                         {
                             float quantity = cost_xml.GetValue<float>("Quantity");
                             float unit_cost = cost_xml.GetValue<float>("UnitCost");
@@ -1387,9 +1387,9 @@ namespace ConnectorWFMV3
 
                         html_builder.AppendLine("<TABLE width=\"90%\">");
 
-                        string task = job != null ? "Jobs/Job/Tasks/Task" : "Tasks/Task";
+                        string task_path = job != null ? "Jobs/Job/Tasks/Task" : "Tasks/Task";
                         html_builder.Append(String.Format("<TR><TD><b>{0}</b></TD><TD><b>{1}</b></TD><TD><b>{2}</b></TD><TD><b>{3}</b></TD></TR>", "Name", "Description", "Minutes", "Amount"));
-                        foreach (var task_xml in invoice_element.XPathSelectElements(task))
+                        foreach (var task_xml in invoice_element.XPathSelectElements(task_path))
                         {
                             html_builder.Append(String.Format("<TR><TD>{0}</TD><TD>{1}</TD><TD>{2}</TD><TD>{3}</TD></TR>", WebUtility.HtmlEncode(task_xml.GetValue<string>("Name")), WebUtility.HtmlEncode(task_xml.GetValue<string>("Description")), task_xml.GetValue<string>("Minutes"), task_xml.GetValue<string>("Amount")));
                         }
@@ -1648,10 +1648,10 @@ namespace ConnectorWFMV3
             var earliestCreationDateConfigSetting = _connector_instance.configuration.FirstOrDefault(c => c.name == "Earliest creation date");
             if(earliestCreationDateConfigSetting != null)
             {
-                DateTime earlierstDate;
+                DateTime earliestDate;
                 // This setting is parsed with the current culture, unlike "Earliest Note Date",
                 // and its time part is kept as given.
-                if(DateTime.TryParse(earliestCreationDateConfigSetting.value, out earlierstDate) && earlierstDate > DateTime.MinValue)
+                if(DateTime.TryParse(earliestCreationDateConfigSetting.value, out earliestDate) && earliestDate > DateTime.MinValue)
                 {
                     if(daysFilter > 0)
                     {
@@ -1666,7 +1666,7 @@ namespace ConnectorWFMV3
                         DateTime latestDate;
                         if(DateTime.TryParse(latestCreationDateConfigSetting.value, out latestDate) && latestDate > DateTime.MinValue)
                         {
-                            if(earlierstDate > latestDate)
+                            if(earliestDate > latestDate)
                             {
                                 throw new Exception("Unable to determine the date range to extract data from API. 'Earliest creation date' cannot be greater than 'Latest creation date'");
                             }
@@ -1687,7 +1687,7 @@ namespace ConnectorWFMV3
                     }
 
                     // Setting date values
-                    _earliest_entity_creation_date = earlierstDate;
+                    _earliest_entity_creation_date = earliestDate;
 
                 }
             }
