@@ -52,10 +52,9 @@ namespace ConnectorWFMV3
             lock (_lock)
             {
                 // how much time between last full time period
-                TimeSpan ts = DateTime.UtcNow - _start_of_last_minute_period;
                 // Fractional seconds; the reset test is strict, so a window lasts just over 60
                 // seconds before it resets.
-                double time_since_period = ts.TotalSeconds;
+                double time_since_period = (DateTime.UtcNow - _start_of_last_minute_period).TotalSeconds;
 
                 //reached minute period, so reset numbers
                 if (time_since_period > 60)

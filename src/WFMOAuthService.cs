@@ -183,7 +183,7 @@ namespace ConnectorWFMV3
 
         private static string Base64Encode(string plain_text)
         {
-            return Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(plain_text));
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(plain_text));
         }
     }
 

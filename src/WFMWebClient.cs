@@ -81,7 +81,7 @@ namespace ConnectorWFMV3
 
                         return file_path;
                     }
-                    catch ( System.Exception ex )
+                    catch ( Exception ex )
                     {
                         var sb = new StringBuilder();
                         while ( ex != null )
@@ -132,7 +132,6 @@ namespace ConnectorWFMV3
                         // Redirects are turned off so the cookies set on the login response itself
                         // are captured before any redirect.
                         webClient.AllowRedirect = false;
-                        var encoded_url = HttpUtility.UrlEncode(file_url);                        
                         var login_result = webClient.DownloadString(LOGIN_URL);
                         var form_data = GetFormData(login_result);
                         webClient.UploadValues(LOGIN_URL, form_data);
@@ -219,7 +218,7 @@ namespace ConnectorWFMV3
 
             if ( ErrorOnRedirect )
             {
-                if ( response.StatusCode == HttpStatusCode.Found || response.StatusCode == HttpStatusCode.Found )
+                if ( response.StatusCode == HttpStatusCode.Found )
                 {
                     throw new Exception("Received redirect when not allowed");
                 }
